@@ -35,7 +35,8 @@ public static class Support
 {
     public const string PublicKey = "3e35ebd4047fa8cf605aba252f7d76afdf2faf2643ca5bc6c6f9cf89f6ceb52f";
     const string AskRpc = "bf_support_ask";
-    const string UploadUrl = "https://blackforge-support.example/api/support/upload";
+    // BLACKFORGE_SUPPORT_URL points the upload elsewhere, such as at a backend on this machine.
+    static readonly string UploadUrl = Environment.GetEnvironmentVariable("BLACKFORGE_SUPPORT_URL") ?? "https://blackforge-support.example/api/support/upload";
     const string Magic = "blackforge-support ask 1";
     const string AskFile = "blackforge-support-ask.txt";
     const string SentFile = "blackforge-support-sent.txt";
