@@ -38,6 +38,7 @@ namespace BepInEx.Logging
 {
     using System;
     using System.IO;
+    using System.Text;
 
     public class ManualLogSource(string sourceName)
     {
@@ -49,13 +50,13 @@ namespace BepInEx.Logging
 
         void Write(string level, object data)
         {
-            var line = $"[{level}:{sourceName,-10}] {data}{Environment.NewLine}";
+            var line = $"[{level}:{sourceName}] {data}{Environment.NewLine}";
             lock (writing)
             {
                 Console.Write(line);
                 // Opened per line and shared, so the mod can read the log while it grows.
                 using var log = new FileStream(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
-                var bytes = System.Text.Encoding.UTF8.GetBytes(line);
+                var bytes = Encoding.UTF8.GetBytes(line);
                 log.Write(bytes, 0, bytes.Length);
             }
         }
