@@ -16,13 +16,13 @@ using BepInEx;
 // signature. The ask is sent to all players over a routed RPC, a player who is
 // in the request list packs the game logs, the config folder and the newest
 // crash folder and sends them to the Blackforge backend.
-[BepInPlugin(Id, "Blackforge Support", Number)]
+[BepInPlugin(Id, "Blackforge Support", Version)]
 public class BlackforgeSupportPlugin : BaseUnityPlugin
 {
     /// <summary>
     /// Also the Harmony instance id, so patches made through the host are grouped under it.
     /// </summary>
     public const string Id = "ralbevik.blackforgesupport";
-    public const string Number = "0.1.0";
-    void Awake() { Support.Load(new HotHost(Logger, new HarmonyLib.Harmony(Id), Number)); }
+    public const string Version = "0.1.0";
+    void Awake() { Support.Load(new HotHost(Logger, new HarmonyLib.Harmony(Id), Version)); }
 }
