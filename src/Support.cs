@@ -40,7 +40,7 @@ public static class Support
     const string Magic = "blackforge-support ask 1";
     const string AskFile = "blackforge-support-ask.txt";
     const string SentFile = "blackforge-support-sent.txt";
-    const string Done = "_done.txt";
+    const string ManifestFile = "_done.txt";
     const string ServerPlayer = "server";
     const string Notice = "Blackforge support took your game logs for a bug check";
     /// <summary>
@@ -57,7 +57,7 @@ public static class Support
     /// <summary>
     /// Seconds between tries; with 8 tries an upload waits at most 7 times, 77 s plus request time.
     /// </summary>
-    const float Blocked = 11f;
+    const float RetryWait = 11f;
     /// <summary>
     /// Grace in seconds after an ask's Expires time, so an ask is still answered for an hour past
     /// it.
@@ -325,7 +325,7 @@ public static class Support
             }
         }
         // The manifest comes last, so it always lands in the final bundle.
-        using (var source = new MemoryStream(Encoding.UTF8.GetBytes(summary.ToString()))) parts.Add(new(Done, Gzip(source)));
+        using (var source = new MemoryStream(Encoding.UTF8.GetBytes(summary.ToString()))) parts.Add(new(ManifestFile, Gzip(source)));
         var queued = new List<Upload>();
         var bundle = new List<KeyValuePair<string, byte[]>>();
         long size = 0;
@@ -449,8 +449,8 @@ public static class Support
                 host?.Log.LogWarning($"support: {upload.Files} files of ask {upload.Ask.Id} did not reach the backend after {attempt} tries: {answer}");
                 break;
             }
-            host?.Log.LogInfo($"support: {upload.Files} files of ask {upload.Ask.Id} wait {Blocked} s, the backend said {code}");
-            yield return new WaitForSecondsRealtime(Blocked);
+            host?.Log.LogInfo($"support: {upload.Files} files of ask {upload.Ask.Id} wait {RetryWait} s, the backend said {code}");
+            yield return new WaitForSecondsRealtime(RetryWait);
         }
         // Reached on success or giving up; the upload is dropped either way and Tick may start the
         // next one.
